@@ -1,0 +1,11 @@
+namespace ConfigurationApp.Utilities
+{
+    public enum ActionType
+    {
+        Install,
+        Uninstall,
+        Repair,
+        RollbackInstall,
+        RollbackUninstall
+    }
+}

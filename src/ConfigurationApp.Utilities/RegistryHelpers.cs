@@ -1,0 +1,10 @@
+namespace ConfigurationApp.Utilities
+{
+    public interface IRegistryHelpers
+    {
+    }
+
+    public class RegistryHelpers : IRegistryHelpers
+    {
+    }
+}
