@@ -38,11 +38,7 @@ namespace ConfigurationApp.Utilities
 
             public ServiceControllerStatus Status
             {
-                get
-                {
-                    this._service.Refresh();
-                    return this._service.Status;
-                }
+                get { return this._service.Status; }
             }
 
             public void WaitForStatus(ServiceControllerStatus desiredStatus, TimeSpan timeout)
