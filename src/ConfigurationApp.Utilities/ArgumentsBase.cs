@@ -10,7 +10,6 @@ namespace ConfigurationApp.Utilities
     /// </summary>
     public class ArgumentsBase
     {
-        private string _action;
         private string _bundleName;
         private string _installedBuild;
         private string _logFilePath = Path.Combine(Path.GetTempPath(), "ConfigurationApp.log");
@@ -35,11 +34,12 @@ namespace ConfigurationApp.Utilities
         protected void Parse(IReadOnlyCollection<string> args)
         {
             GetParameter(args, "LogFilePath", ref this._logFilePath);
-            GetRequiredParameter(args, "Action", ref this._action);
+            string text = null;
+            GetRequiredParameter(args, "Action", ref text);
             ActionType action;
-            if (!Enum.TryParse(this._action, true, out action) || !Enum.IsDefined(typeof(ActionType), action))
+            if (!Enum.TryParse(text, true, out action) || !Enum.IsDefined(typeof(ActionType), action))
             {
-                throw new ArgumentException("Unknown Action " + this._action);
+                throw new ArgumentException("Unknown Action " + text);
             }
 
             Action = action;
