@@ -74,7 +74,6 @@ namespace RabbitMQ_Configuration
 
         protected override void Install()
         {
-            // Assemble 0
             ReInstallRabbitMQ();
 
             CopyErlangCookie();
@@ -83,10 +82,8 @@ namespace RabbitMQ_Configuration
 
             ReplaceAdminUser(this._settings);
 
-            // Assemble
             AddVirtualHostAndUser(_settings);
 
-            // Assmble 5
             this._settings.SaveToDisk();
         }
 
@@ -101,9 +98,7 @@ namespace RabbitMQ_Configuration
                 this._settings.LoadFromDisk();
             }
 
-            // Uninstall 0
             UnInstallRabbitMQService();
-            // Uninstall 1
             this._settings.RemoveFromDisk();
         }
 
@@ -114,11 +109,8 @@ namespace RabbitMQ_Configuration
 
         protected override void Uninstall()
         {
-            // Uninstall 5
             this._settings.LoadFromDisk();
-            // Uninstall 0
             UnInstallRabbitMQService();
-            // Uninstall 1
             this._settings.RemoveFromDisk();
         }
 
