@@ -246,7 +246,7 @@ namespace RabbitMQ_Configuration
                         break;
                     }
 
-                    EnsureRabbiMQIsRunning();
+                    EnsureRabbitMQIsRunning();
                 }
                 catch (Exception ex)
                 {
@@ -258,7 +258,7 @@ namespace RabbitMQ_Configuration
             }
         }
 
-        private void EnsureRabbiMQIsRunning()
+        private void EnsureRabbitMQIsRunning()
         {
             try
             {
@@ -361,7 +361,7 @@ namespace RabbitMQ_Configuration
             Log.Information("RabbitMQ: Creating multiple virtual hosts \"{hostName}\"", settings.VirtualHostNames);
             try
             {
-                IList<string> vhosts = MariaDBHepler.ToStringList(settings.VirtualHostNames);
+                IList<string> vhosts = MariaDBHelper.ToStringList(settings.VirtualHostNames);
 
                 // Create one virtual host with some VirtualHostUserName and a matching user
                 if (HasUser(settings.VirtualHostUserName))

@@ -3,7 +3,7 @@ using System.Linq;
 
 namespace ConfigurationApp.Utilities
 {
-    public static class MariaDBHepler
+    public static class MariaDBHelper
     {
         /// <summary>
         /// The entries of a comma-separated list, trimmed, without empty ones.
